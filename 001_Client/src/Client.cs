@@ -113,6 +113,7 @@ namespace Client
 
 				myClient.Foo(myClientEnvelope);
 				myClient.Bar("Hello world");
+				new MyTxClient(myClientDestination).Bar("Hello from MyTxClient");
 
 				Console.WriteLine(myClient.Echo(String.Format("[{0}] Hello world", processId)));
 
