@@ -51,7 +51,7 @@ namespace Tests
 	public class Run : IDisposable
 	{
 		public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-		public static readonly string ClientFolder = Path.Combine(Root, "001_Client/bin/Debug/net48"), ServerFolder = Path.Combine(Root, "002_Server/bin/Debug/net48");
+		public static readonly string ClientFolder = Path.Combine(Root, "Client/bin/Debug/net48"), ServerFolder = Path.Combine(Root, "Server/bin/Debug/net48");
 		readonly string queues = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 		public Program Server, Client, SingleClient, BadClient;
 		public string ServerOutput, SingleServerOutput;
