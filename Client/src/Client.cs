@@ -28,12 +28,11 @@ namespace Client
 			
 			try
 			{
-          string ntxnLoops = ConfigurationSettings.AppSettings["numberOfTestLoops"];
+          string configuredLoops = ConfigurationSettings.AppSettings["numberOfTestLoops"];
           // The first command-line argument, when given, overrides the configured loop count; a
           // non-numeric value throws and skips every send.
-          int numberOfTestLoops = Convert.ToInt32(args.Length == 0 ? ntxnLoops : args[0]);
+          int numberOfTestLoops = Convert.ToInt32(args.Length == 0 ? configuredLoops : args[0]);
           bool waitToContinue = Convert.ToBoolean(ConfigurationSettings.AppSettings["breakpointInTestLoop"]);
-				bool bbreakpoint = Convert.ToBoolean(ConfigurationSettings.AppSettings["breakpointInTestLoop"]);
         bool multipleTransactionalMessages = Convert.ToBoolean(ConfigurationSettings.AppSettings["multipleTransactionalMessages"]);
 
 				// Set the service to send SOAP messages to
@@ -189,9 +188,7 @@ namespace Client
 								</wsa:ReferenceProperties>
 							 ");
 
-			ReferenceProperties refProps = new ReferenceProperties(doc.DocumentElement);
-
-			return refProps;
+			return new ReferenceProperties(doc.DocumentElement);
 		}
 
 	}
