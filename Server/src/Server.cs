@@ -179,7 +179,7 @@ namespace Server
 			lock (strSync)
 			{ 
 				Console.WriteLine("----< Dispatch Failed! >----");
-				Console.WriteLine("" + Server.OutputXmlLayout( e.Message.OuterXml ) );
+				Console.WriteLine( Server.OutputXmlLayout( e.Message.OuterXml ) );
 				Console.WriteLine("");
 			}
 		}
@@ -198,7 +198,6 @@ namespace Server
 		/// </summary>
 		private static string OutputXmlLayout(string strSource)
 		{
-			string strLayout = "";
 			System.Text.StringBuilder text = new System.Text.StringBuilder();
 			using (System.IO.StringWriter sw = new System.IO.StringWriter(text))
 			{
@@ -216,8 +215,7 @@ namespace Server
 				w.Flush();
 				w.Close();
 			}
-			strLayout = text.ToString();
-			return strLayout;
+			return text.ToString();
 		}
 	}
 }
